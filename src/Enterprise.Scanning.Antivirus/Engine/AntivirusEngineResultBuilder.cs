@@ -164,17 +164,17 @@ namespace Enterprise.Scanning.Antivirus
         {
             Guard.CheckTrue(contentFilteringDetectActions.Any(), $"{nameof(contentFilteringDetectActions)}.Any");
 
-            if (contentFilteringDetectActions.Any(action => action == ContentFilteringDetectAction.Ignore))
+            if (contentFilteringDetectActions.Any(action => action == ContentFilteringDetectAction.Skip))
             {
-                return ContentFilteringDetectAction.Ignore;
+                return ContentFilteringDetectAction.Skip;
             }
             if (contentFilteringDetectActions.Any(action => action == ContentFilteringDetectAction.None))
             {
                 return ContentFilteringDetectAction.None;
             }
 
-            Guard.CheckTrue(contentFilteringDetectActions.All(action => action == ContentFilteringDetectAction.Exclude), "Exclude actions");
-            return ContentFilteringDetectAction.Exclude;
+            Guard.CheckTrue(contentFilteringDetectActions.All(action => action == ContentFilteringDetectAction.Delete), "Exclude actions");
+            return ContentFilteringDetectAction.Delete;
         }
 
         #endregion Methods 

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Enterprise.Scanning.Antivirus
+{
+    public interface IAntivirusExclusionChecker
+    {
+        bool IsItemExcluded(string itemPath, ICollection<string> excludeMasks);
+    }
+}
