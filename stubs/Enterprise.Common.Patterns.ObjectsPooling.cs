@@ -46,13 +46,13 @@ namespace Enterprise.Common.Patterns.ObjectsPooling
             var task = Task.Run(() => action(pooledObject, remainingTime));
             try
             {
-                if (!task.Wait(remainingTime + infrastructureTimeout))
+                if (Task.WaitAny(new Task[] { task }, remainingTime + infrastructureTimeout) < 0)
                 {
                     _supportInformationLogger.Log($"{typeof(T).Name} did not finish within {remainingTime + infrastructureTimeout}");
                     return resultOnTimeout;
                 }
 
-                return task.Result;
+                return task.GetAwaiter().GetResult();
             }
             catch (Exception) when (_outprocControllerStateProvider.IsShutdownInProgress)
             {
