@@ -33,7 +33,7 @@ namespace Enterprise.Scanning.Antivirus.Tests
         [Fact]
         public void ScanWithoutCopyNamesTheInfectedEntryByItsPath()
         {
-            var result = ScanWithoutCopy(Zip(("clean.txt", Text("hello")), ("docs/eicar.com", Eicar)), NoRules(), TimeSpan.FromMinutes(1));
+            var result = ScanWithoutCopy(Zip(("clean.txt", Text("hello")), ("docs/eicar.com", Eicar)), Rules(), TimeSpan.FromMinutes(1));
 
             var infected = Assert.Single(result.GetInfectedOrSuspicious());
             Assert.Equal("docs//eicar.com", infected.GetAttachmentPath());
@@ -47,7 +47,7 @@ namespace Enterprise.Scanning.Antivirus.Tests
             var objectId = Store(content);
             using (var copy = _objectStore.CreateObject())
             {
-                var result = _scanner.Scan(Parameters(TimeSpan.FromMinutes(1)), NoRules(), new ScanObjectDescriptor(objectId, ScanType.Regular), copy.Id);
+                var result = _scanner.Scan(Parameters(TimeSpan.FromMinutes(1)), Rules(), new ScanObjectDescriptor(objectId, ScanType.Regular), copy.Id);
 
                 Assert.True(result.HasAtLeastOneVirusAndAllFoundVirusesAreRemovedOrDisinfected());
                 Assert.True(result.IsContentUpdated());
@@ -100,7 +100,7 @@ namespace Enterprise.Scanning.Antivirus.Tests
         {
             _memoryLog.Log("kept until an error");
 
-            var result = ScanWithoutCopy(Text("PK\u0003\u0004 not a zip"), NoRules(), TimeSpan.FromMinutes(1));
+            var result = ScanWithoutCopy(Text("PK\u0003\u0004 not a zip"), Rules(), TimeSpan.FromMinutes(1));
 
             Assert.True(result.ContainsErrors());
             Assert.Contains("kept until an error", _flushedLog.ToString());
@@ -109,7 +109,7 @@ namespace Enterprise.Scanning.Antivirus.Tests
         [Fact]
         public void ZeroTimeLimitGivesATimedOutResult()
         {
-            var result = ScanWithoutCopy(Eicar, NoRules(), TimeSpan.Zero);
+            var result = ScanWithoutCopy(Eicar, Rules(), TimeSpan.Zero);
 
             Assert.True(result.ContainsTimedOut());
             Assert.True(result.IsClean());
@@ -136,9 +136,9 @@ namespace Enterprise.Scanning.Antivirus.Tests
             Environment.SetEnvironmentVariable("ENTERPRISE_TEST_FAILURE", "requested failure");
             try
             {
-                var failure = Assert.Throws<InvalidOperationException>(() => decorator.ScanWithoutCopy(Parameters(TimeSpan.FromMinutes(1)), NoRules(), new ScanObjectDescriptor(objectId, ScanType.Regular)));
+                var failure = Assert.Throws<InvalidOperationException>(() => decorator.ScanWithoutCopy(Parameters(TimeSpan.FromMinutes(1)), Rules(), new ScanObjectDescriptor(objectId, ScanType.Regular)));
                 Assert.Equal("requested failure", failure.Message);
-                Assert.True(decorator.ScanWithoutCopy(Parameters(TimeSpan.FromMinutes(1)), NoRules(), new ScanObjectDescriptor(objectId, ScanType.Dump)).IsClean());
+                Assert.True(decorator.ScanWithoutCopy(Parameters(TimeSpan.FromMinutes(1)), Rules(), new ScanObjectDescriptor(objectId, ScanType.Dump)).IsClean());
             }
             finally
             {
@@ -151,19 +151,9 @@ namespace Enterprise.Scanning.Antivirus.Tests
             return result.ObjectProcessingInfos.Single(info => info.GetAttachmentName() == attachmentName);
         }
 
-        private static AntivirusScanningParameters Parameters(TimeSpan timeOut)
-        {
-            return new AntivirusScanningParameters(CleaningMode.TreateOnly, true, timeOut, TimeSpan.Zero, false, 0, false, new string[0]);
-        }
-
         private static ContentFilteringParameters Rules(params ContentFilteringPerRuleParameters[] rules)
         {
             return new ContentFilteringParameters { PerRuleParameters = rules };
-        }
-
-        private static ContentFilteringParameters NoRules()
-        {
-            return Rules();
         }
 
         private static byte[] ReadAll(Stream stream)

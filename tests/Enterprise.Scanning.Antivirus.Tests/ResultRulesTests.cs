@@ -132,11 +132,6 @@ namespace Enterprise.Scanning.Antivirus.Tests
             return new AntivirusEngineResultBuilder(builders).OnDetectedByMask("//a.exe", "a.exe", "*.exe", 0);
         }
 
-        private static AntivirusScanningParameters Parameters(TimeSpan timeOut)
-        {
-            return new AntivirusScanningParameters(CleaningMode.TreateOnly, true, timeOut, TimeSpan.Zero, false, 0, false, new string[0]);
-        }
-
         private sealed class RecordingScanner : IProductAntivirusScanner
         {
             public TimeSpan TimeOut { get; private set; }

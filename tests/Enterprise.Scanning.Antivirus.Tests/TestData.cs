@@ -2,12 +2,18 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using Enterprise.AmPDK.Interfaces;
 
 namespace Enterprise.Scanning.Antivirus.Tests
 {
     internal static class TestData
     {
         public static readonly byte[] Eicar = Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+
+        public static AntivirusScanningParameters Parameters(TimeSpan timeOut)
+        {
+            return new AntivirusScanningParameters(CleaningMode.TreateOnly, true, timeOut, TimeSpan.Zero, false, 0, false, new string[0]);
+        }
 
         public static byte[] Text(string text)
         {
