@@ -7,8 +7,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Enterprise.Common;
 using Enterprise.Common.Text;
+using Enterprise.Common.Threading;
 
 namespace Enterprise.AmPDK.Interfaces
 {
@@ -18,6 +20,7 @@ namespace Enterprise.AmPDK.Interfaces
         private const string MacrosEntryName = "vbaProject.bin";
         private static readonly byte[] Eicar = Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
         private static readonly byte[] ZipSignature = { 0x50, 0x4B, 0x03, 0x04 };
+        private static readonly ConcurrentMemoizer<string, Regex> MaskRegexes = new ConcurrentMemoizer<string, Regex>();
 
         public void Scan(Stream stream, ScanObjectDescriptor scanObjectDescriptor, AntivirusScanningParameters scanningParameters, ContentFilteringScanningParameters contentFilteringParameters, IAntivirusEngineResultBuilder resultBuilder)
         {
@@ -43,7 +46,7 @@ namespace Enterprise.AmPDK.Interfaces
 
         private static bool IsMatch(string mask, string name)
         {
-            return WildcardPatternFactory.Create(mask, WildcardPatternMatching.WholeString, true, false).IsMatch(name);
+            return MaskRegexes.GetValue(mask, () => WildcardPatternFactory.Create(mask, WildcardPatternMatching.WholeString, true, false)).IsMatch(name);
         }
 
         private sealed class ScanSession
