@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Enterprise.AmPDK.Interfaces;
 using Enterprise.Common;
@@ -68,12 +69,12 @@ namespace Enterprise.Scanning.Antivirus
             }
         }
 
-        private AntivirusScannerResult ScanCore(AntivirusScanningParameters antivirusScanningParameters, ContentFilteringParameters contentFilteringParameters, ScanObjectDescriptor scanObjectDescriptor, System.IO.Stream copyOnWriteStreamAdapter)
+        private AntivirusScannerResult ScanCore(AntivirusScanningParameters antivirusScanningParameters, ContentFilteringParameters contentFilteringParameters, ScanObjectDescriptor scanObjectDescriptor, Stream objectStream)
         {
-            var scanningParameters = ContentFilteringParametersConverter.Convert(contentFilteringParameters);
+            var contentFilteringScanningParameters = ContentFilteringParametersConverter.Convert(contentFilteringParameters);
             var ruleResultBuilders = contentFilteringParameters.PerRuleParameters.Select(parameters => new ContentFilteringPerRuleResultBuilder(parameters, _exclusionChecker)).ToArray();
             var engineResultBuilder = new AntivirusEngineResultBuilder(ruleResultBuilders);
-            _antivirusScanner.Scan(copyOnWriteStreamAdapter, scanObjectDescriptor, antivirusScanningParameters, scanningParameters, engineResultBuilder);
+            _antivirusScanner.Scan(objectStream, scanObjectDescriptor, antivirusScanningParameters, contentFilteringScanningParameters, engineResultBuilder);
             var scannerResult = engineResultBuilder.Build();
             if (scannerResult.ContainsErrors())
             {
